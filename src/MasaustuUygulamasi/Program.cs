@@ -35,7 +35,7 @@ namespace PelroZo
             if (!yeni)
             {
                 var mevcut = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName)
-                    .FirstOrDefault(p => p.Id != Environment.ProcessId && p.MainWindowHandle != IntPtr.Zero);
+                    .FirstOrDefault(p => p.Id != Process.GetCurrentProcess().Id && p.MainWindowHandle != IntPtr.Zero);
                 if (mevcut != null) { Yerel.ShowWindow(mevcut.MainWindowHandle, 9); Yerel.SetForegroundWindow(mevcut.MainWindowHandle); }
                 return;
             }
