@@ -19,6 +19,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         void Goster(Sayfa s)
         {
+            if (IsDisposed) return; // sayfa gelmeden sekme kapatıldı
             while (Controls.Count > 0) Controls[0].Dispose();
             // Dock=Top denetimler ters sırayla eklenir: ilk eklenen en altta durur
             for (int i = s.Baglantilar.Count - 1; i >= 0; i--)
