@@ -90,11 +90,11 @@ namespace PelroZo
                 c.Settings.UserAgent = c.Settings.UserAgent + " PelroZo/" + Surum + " (Windows)";
         }
 
-        // Web dışı şemalı bağlantıları (örn. mailto:, tel:) sisteme ver. true: sisteme verildi — engelle
+        // Web dışı şemalı bağlantıları (örn. mailto:, tel:) sisteme ver; yerel dosya yolları verilmez. true: engelle
         public static bool SistemeVer(string? adres)
         {
             if (!Uri.TryCreate(adres, UriKind.Absolute, out var u) || u.Scheme is "http" or "https" or "about" or "blob" or "data") return false;
-            try { Process.Start(new ProcessStartInfo(adres!) { UseShellExecute = true }); } catch { }
+            if (!u.IsFile) try { Process.Start(new ProcessStartInfo(adres!) { UseShellExecute = true }); } catch { }
             return true;
         }
     }

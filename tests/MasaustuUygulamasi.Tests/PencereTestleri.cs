@@ -121,5 +121,11 @@ public sealed class PencereTestleri : IDisposable
         Assert.Equal("Ana Panel", _pencere.Text);
         foreach (var a in new[] { "http://a.example/", "https://a.example/", "about:blank", "blob:https://a.example/1", "data:text/plain,x" })
             Assert.False(Program.SistemeVer(a), a);
+        // Yerel dosya yolu sisteme verilmez (çalıştırılmaz), gezinme yine engellenir
+        string betik = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorderia-dosya.sh"), isaret = betik + ".calisti";
+        System.IO.File.Delete(isaret); System.IO.File.WriteAllText(betik, "#!/bin/sh\ntouch '" + isaret + "'\n");
+        Process.Start("chmod", "+x " + betik).WaitForExit();
+        Assert.True(Program.SistemeVer(betik)); Thread.Sleep(500);
+        Assert.False(System.IO.File.Exists(isaret));
     }
 }
